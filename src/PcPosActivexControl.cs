@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Sadad.Newtonsoft.Json;
+using Newtonsoft.Json;
 using PcPosActivex.Interfaces;
 using Sadad.PcPos.Core;
 using Sadad.PcPos.Core.Common;
