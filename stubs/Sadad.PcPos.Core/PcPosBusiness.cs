@@ -141,9 +141,10 @@ namespace Sadad.PcPos.Core
         public void StartGettingCardInfo()
         {
             var stop = _cardInfoStop = new ManualResetEvent(false);
+            var request = Request("CardInfo");
             new Thread(() =>
             {
-                do OnCardInfoResult?.Invoke(this, Send<PosCardInfoResult>(Request("CardInfo")));
+                do OnCardInfoResult?.Invoke(this, Send<PosCardInfoResult>(request));
                 while (!stop.WaitOne(CardInfoInterval));
             }) { IsBackground = true }.Start();
         }
