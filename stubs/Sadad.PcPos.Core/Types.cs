@@ -55,7 +55,7 @@ namespace Sadad.PcPos.Core
     /// <summary>What every reply holds: 0 when the terminal answered, else why it did not.</summary>
     public class PosReply
     {
-        public const int Ok = 0, NoConnection = 1, NoReply = 2, Aborted = 3;
+        public const int NoConnection = 1, NoReply = 2, Aborted = 3;
         public int PcPosStatusCode { get; set; }
         public string PcPosStatus { get; set; }
     }
