@@ -819,8 +819,8 @@ namespace PcPosActivex
                 if (saleIdsInfoList.Length == 1)
                 {
                     var saleIdInfoList = saleIdsInfoList[0].Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                    saleId = saleIdInfoList[1];
-                    totalAmount = saleIdInfoList[2];
+                    saleId = saleIdInfoList[saleIdInfoList.Length - 2];
+                    totalAmount = saleIdInfoList[saleIdInfoList.Length - 1];
                 }
                 else
                 {
@@ -885,8 +885,8 @@ namespace PcPosActivex
                 if (saleIdsInfoList.Length == 1)
                 {
                     var saleIdInfoList = saleIdsInfoList[0].Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                    saleId = saleIdInfoList[1];
-                    totalAmount = saleIdInfoList[2];
+                    saleId = saleIdInfoList[saleIdInfoList.Length - 2];
+                    totalAmount = saleIdInfoList[saleIdInfoList.Length - 1];
                 }
                 else
                 {

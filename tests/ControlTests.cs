@@ -152,6 +152,10 @@ public class ControlTests
             _control.AsyncGovernmentInquiriedIdentifiedTransaction, "GovernmentInquiriedIdentified");
         var one = _control.SyncGovernmentInquiriedIdentifiedTransaction("1:s9:5000", "o1", "", 0);
         Assert.Equal(new[] { "s9", "5000", "o1" }, new[] { one.SaleId, one.Amount, one.OrderId });
+        one = _control.SyncGovernmentInquiriedIdentifiedTransaction("s8:4000", "o3", "", 0);
+        Assert.Equal(new[] { "s8", "4000" }, new[] { one.SaleId, one.Amount });
+        _control.AsyncGovernmentInquiriedIdentifiedTransaction("s7:3000", "o4", "", 0);
+        Assert.Equal("s7", Next<PcPosTransactionResult>("GovernmentInquiriedIdentified").SaleId);
         _control.AsyncGovernmentInquiriedIdentifiedTransaction("1:s1:2000,s2:3000", "o2", "ad", 3);
         var several = Next<PcPosTransactionResult>("GovernmentInquiriedIdentified");
         AssertApproved(several);
