@@ -271,9 +271,6 @@ namespace PcPosActivex
             catch (Exception ex)
             {
                 Utility.LogPcPos(ex);
-
-                var result = new PcPosCardInfo(e);
-                OnCardInfoResultEvent?.Invoke(result);
             }
         }
 
