@@ -91,7 +91,7 @@ namespace PcPosActivex
             {
                 try
                 {
-                    return string.Join(",", Array.ConvertAll(_pcPos.RetryTimeOut, IntArrayToStringArray));
+                    return string.Join(",", Array.ConvertAll(_pcPos.RetryTimeOut, IntToString));
                 }
                 catch (Exception)
                 {
@@ -104,7 +104,7 @@ namespace PcPosActivex
                 try
                 {
                     var arr = value.Split(',');
-                    _pcPos.RetryTimeOut = Array.ConvertAll(arr, ArrayStringToIntArray);
+                    _pcPos.RetryTimeOut = Array.ConvertAll(arr, StringToInt);
                 }
                 catch (Exception ex)
                 {
@@ -120,7 +120,7 @@ namespace PcPosActivex
             {
                 try
                 {
-                    return string.Join(",", Array.ConvertAll(_pcPos.ResponseTimeOut, IntArrayToStringArray));
+                    return string.Join(",", Array.ConvertAll(_pcPos.ResponseTimeOut, IntToString));
                 }
                 catch (Exception ex)
                 {
@@ -134,7 +134,7 @@ namespace PcPosActivex
                 try
                 {
                     var arr = value.Split(',');
-                    _pcPos.ResponseTimeOut = Array.ConvertAll(arr, ArrayStringToIntArray);
+                    _pcPos.ResponseTimeOut = Array.ConvertAll(arr, StringToInt);
                 }
                 catch (Exception ex)
                 {
@@ -1156,7 +1156,7 @@ namespace PcPosActivex
         }
 
 
-        private static int ArrayStringToIntArray(string input)
+        private static int StringToInt(string input)
         {
             int parsInt;
             if (!Int32.TryParse(input.Trim(), out parsInt))
@@ -1167,7 +1167,7 @@ namespace PcPosActivex
         }
 
 
-        private string IntArrayToStringArray(int input)
+        private string IntToString(int input)
         {
             return input.ToString();
         }
