@@ -178,7 +178,7 @@ namespace PcPosActivex
                 var value = JsonConvert.SerializeObject(pcPosDeviceList.Devices);
                 if (OnPosDiscoveryEvent != null)
                 {
-                    OnPosDiscoveryEvent(new string(value.ToCharArray()));
+                    OnPosDiscoveryEvent(value);
                 }
             }
             catch (Exception ex)
