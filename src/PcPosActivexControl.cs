@@ -359,15 +359,14 @@ namespace PcPosActivex
         {
             try
             {
-                var arr = multiAccountValue.Split(',');
                 var data = new List<MultiAccountPosDivider>();
-                var data3 = new List<MultiAccountPosDividerEx>();
+                var ibanData = new List<MultiAccountPosDividerEx>();
                 var isIbanNumber = multiAccountValue.StartsWith("IR", StringComparison.InvariantCultureIgnoreCase);
                 foreach (var str in multiAccountValue.Split(','))
                 {
                     if (isIbanNumber)
                     {
-                        data3.Add(new MultiAccountPosDividerEx
+                        ibanData.Add(new MultiAccountPosDividerEx
                         {
                             Iban = str.Split(':')[0],
                             Value = str.Split(':')[1]
@@ -384,14 +383,14 @@ namespace PcPosActivex
                 }
                 if (isIbanNumber)
                 {
-                    int a;
-                    return _pcPos.SetMultiAccountData(data3, (MultiAccountMode)multiAccountMode, out a);
+                    int result;
+                    return _pcPos.SetMultiAccountData(ibanData, (MultiAccountMode)multiAccountMode, out result);
                 }
                 else
                 {
-                    int b;
+                    int result;
                     return _pcPos.SetMultiAccountData(data,
-                                                           (MultiAccountMode)multiAccountMode, out b);
+                                                           (MultiAccountMode)multiAccountMode, out result);
                 }
 
             }
