@@ -638,8 +638,8 @@ namespace PcPosActivex
         {
             try
             {
-                var result1 = _pcPos.SyncCommodityBasket();
-                return new PcPosTransactionResult(result1);
+                var result = _pcPos.SyncCommodityBasket();
+                return new PcPosTransactionResult(result);
             }
             catch (Exception ex)
             {
@@ -663,8 +663,8 @@ namespace PcPosActivex
         {
             try
             {
-                var result1 = _pcPos.SyncFoodSafety();
-                return new PcPosTransactionResult(result1);
+                var result = _pcPos.SyncFoodSafety();
+                return new PcPosTransactionResult(result);
             }
             catch (Exception ex)
             {
