@@ -1150,8 +1150,7 @@ namespace PcPosActivex
 
         public string GetSerialPort()
         {
-            var la = new List<string>(SerialPort.GetPortNames());
-            return string.Join(",", la.ToArray());
+            return string.Join(",", SerialPort.GetPortNames());
         }
 
 
